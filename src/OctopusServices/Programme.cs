@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Net;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Windows.Forms;
@@ -18,10 +19,10 @@ namespace Octopus.Services
     {
         // ------------------------------------------------------------------ identité visuelle
 
-        private static readonly Color Fond = ColorTranslator.FromHtml("#0b0f14");
-        private static readonly Color Surface = ColorTranslator.FromHtml("#121a23");
-        private static readonly Color Texte = ColorTranslator.FromHtml("#e6edf3");
-        private static readonly Color Attenue = ColorTranslator.FromHtml("#8fa0b3");
+        internal static readonly Color Fond = ColorTranslator.FromHtml("#0b0f14");
+        internal static readonly Color Surface = ColorTranslator.FromHtml("#121a23");
+        internal static readonly Color Texte = ColorTranslator.FromHtml("#e6edf3");
+        internal static readonly Color Attenue = ColorTranslator.FromHtml("#8fa0b3");
         private static readonly Color Accent = ColorTranslator.FromHtml("#03CAF9");
         private static readonly Color Nominal = ColorTranslator.FromHtml("#4ade80");
         private static readonly Color Alerte = ColorTranslator.FromHtml("#ff6b6b");
@@ -230,14 +231,14 @@ namespace Octopus.Services
             base.OnFormClosing(e);
         }
 
-        private static string Champ(Dictionary<string, object> source, string cle)
+        internal static string Champ(Dictionary<string, object> source, string cle)
         {
             object valeur;
             if (source == null || !source.TryGetValue(cle, out valeur) || valeur == null) return "";
             return Convert.ToString(valeur, CultureInfo.InvariantCulture);
         }
 
-        private static bool Vrai(Dictionary<string, object> source, string cle)
+        internal static bool Vrai(Dictionary<string, object> source, string cle)
         {
             object valeur;
             if (source == null || !source.TryGetValue(cle, out valeur) || valeur == null) return false;
@@ -408,6 +409,103 @@ namespace Octopus.Services
                 MessageBox.Show(this, "L'installation n'a pas ete lancee." + Environment.NewLine + e.Message,
                     "OCTOPUS Services Manager", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
+        }
+    }
+
+    /// <summary>
+    /// Le point d'entree : le service, la fenetre, ou une installation demandee par la fenetre.
+    /// </summary>
+    internal static class Programme
+    {
+        [STAThread]
+        private static int Main(string[] arguments)
+        {
+            string mode = arguments.Length > 0 ? arguments[0] : "";
+            if (mode == "--service") { ServiceBase.Run(new ServiceOctopus()); return 0; }
+            if (mode == "--appliquer-site" || mode == "--appliquer-manager")
+            {
+                bool reussi;
+                string message = mode == "--appliquer-site" ? AppliquerSite(out reussi) : AppliquerManager(Chemins.MoiMeme(), out reussi);
+                MessageBox.Show(message, "OCTOPUS Services Manager", MessageBoxButtons.OK,
+                    reussi ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+                return reussi ? 0 : 1;
+            }
+            Application.EnableVisualStyles();
+            Application.Run(new Fenetre());
+            return 0;
+        }
+
+        /// <summary>
+        /// L'etat du service selon le gestionnaire de services, null s'il n'en sait rien.
+        /// </summary>
+        public static ServiceControllerStatus? EtatDuService()
+        {
+            try { using (ServiceController service = new ServiceController(ServiceOctopus.Nom)) return service.Status; }
+            catch (Exception) { return null; }
+        }
+
+        /// <summary>
+        /// Installe le noyau publie : c'est le site qui sauvegarde sa base, installe, controle
+        /// et remet la base en place en cas d'echec.
+        /// </summary>
+        public static string AppliquerSite(out bool reussi)
+        {
+            string version = Fenetre.Champ(Fichiers.LireJson(Chemins.Etat()), "published_core");
+            int code;
+            string sortie = SiteCommande.Artisan(new string[] { "octopus:update", version }, out code, 3600).Trim();
+            reussi = code == 0;
+            Journal.Ecrire(reussi ? "OCTOPUS " + version + " installe."
+                : "Installation d'OCTOPUS " + version + " en echec (code " + code + ") : " + sortie);
+            Superviseur.Demander();
+            return reussi ? "OCTOPUS " + version + " est installe."
+                : "L'installation d'OCTOPUS " + version + " n'a pas abouti." + Environment.NewLine + Environment.NewLine + sortie;
+        }
+
+        /// <summary>
+        /// Remplace le Services Manager par celui du registre, service arrete le temps de l'echange.
+        /// </summary>
+        public static string AppliquerManager(string exe, out bool reussi)
+        {
+            reussi = false;
+            string version = Fenetre.Champ(Fichiers.LireJson(Chemins.Etat()), "manager_published");
+            string nouveau = exe + ".nouveau";
+            try
+            {
+                using (WebClient client = Reseau.Client())
+                    client.DownloadFile(Reglages.Lire().Registre.TrimEnd('/') + "/tools/services-manager.exe", nouveau);
+            }
+            catch (Exception ex)
+            {
+                try { File.Delete(nouveau); } catch (Exception) { }
+                Journal.Ecrire("Services Manager " + version + " : telechargement en echec : " + ex.Message);
+                return "Le telechargement du Services Manager a echoue, rien n'a ete remplace." + Environment.NewLine + ex.Message;
+            }
+
+            // Sans gestionnaire de services (service non installe), on remplace sans arreter.
+            ServiceController service = null;
+            try
+            {
+                service = new ServiceController(ServiceOctopus.Nom);
+                if (service.Status != ServiceControllerStatus.Stopped) service.Stop();
+                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
+            }
+            catch (Exception) { service = null; }
+
+            string message;
+            try
+            {
+                string ancien = exe + ".ancien";
+                if (File.Exists(ancien)) File.Delete(ancien);
+                File.Move(exe, ancien);
+                File.Move(nouveau, exe);
+                reussi = true;
+                message = "Le Services Manager " + version + " est installe.";
+            }
+            catch (Exception ex) { message = "Le Services Manager n'a pas ete remplace." + Environment.NewLine + ex.Message; }
+
+            if (service != null) { try { service.Start(); } catch (Exception) { } }
+            Journal.Ecrire(message.Replace(Environment.NewLine, " "));
+            return message;
         }
     }
 }

@@ -212,6 +212,11 @@ namespace Octopus.Services
     }
 
     /// <summary>
+    /// Une tache periodique est lancee a intervalle, une permanente tenue en vie.
+    /// </summary>
+    internal enum Genre { Periodique, Permanente }
+
+    /// <summary>
     /// Une tache a tenir en vie.
     /// </summary>
     internal sealed class Tache

@@ -311,6 +311,7 @@ namespace Octopus.Services
         /// </summary>
         public void Controler()
         {
+            Relire();
             _dernierControle = DateTime.Now;
             _dernierEchecControle = "";
             string registre = _reglages.Registre.TrimEnd('/');
