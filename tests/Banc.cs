@@ -88,6 +88,21 @@ namespace Octopus.Services.Tests
             return true;
         }
 
+        /// <summary>
+        /// Le service le temps d'une action, arrete quoi qu'il arrive.
+        /// </summary>
+        protected static void AvecLeService(Action action)
+        {
+            Superviseur superviseur = new Superviseur();
+            try { superviseur.Demarrer(); action(); }
+            finally { superviseur.Arreter(); }
+        }
+
+        protected static bool Controle()
+        {
+            return Attendre(() => Fenetre.Champ(Etat(), "checked_at") != "", 20);
+        }
+
         protected static Dictionary<string, object> Etat()
         {
             return Fichiers.LireJson(Chemins.Etat());

@@ -17,10 +17,8 @@ namespace Octopus.Services.Tests
         {
             Site("2026.7.3");
             Reglages(Registre());
-            Superviseur superviseur = new Superviseur();
-            try
+            AvecLeService(() =>
             {
-                superviseur.Demarrer();
                 Assert.True(Attendre(() => Fenetre.Vrai(Etat(), "core_update"), 20));
                 bool reussi;
                 Assert.Equal("OCTOPUS 2026.8.1 est installe.", Programme.AppliquerSite(out reussi));
@@ -28,8 +26,7 @@ namespace Octopus.Services.Tests
                 Assert.Equal("2026.8.1", Coeur());
                 Assert.True(Attendre(() => Fenetre.Champ(SiteDeLEtat(), "core") == "2026.8.1", 20));
                 Assert.False(Fenetre.Vrai(Etat(), "core_update"));
-            }
-            finally { superviseur.Arreter(); }
+            });
             Assert.Contains("OCTOPUS 2026.8.1 installe.", File.ReadAllText(Chemins.Journal()));
         }
 

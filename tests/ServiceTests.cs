@@ -35,11 +35,9 @@ namespace Octopus.Services.Tests
             File.WriteAllText(Path.Combine(octobot, "modele.gguf"), "");
             File.WriteAllText(Path.Combine(octobot, "voix.bin"), "");
 
-            Superviseur superviseur = new Superviseur();
             List<int> pids = new List<int>();
-            try
+            AvecLeService(() =>
             {
-                superviseur.Demarrer();
                 Assert.True(Attendre(() => Tourne("queue") && Tourne("reverb") && Tourne("octobot-modele") && Tourne("octobot-voix"), 20));
                 Assert.Equal("ok", Fenetre.Champ(Tache("scheduler"), "last_result"));
                 Assert.Contains("No scheduled commands", File.ReadAllText(Chemins.JournalDe("scheduler")));
@@ -47,8 +45,7 @@ namespace Octopus.Services.Tests
                 Assert.Contains("File des travaux demarre", File.ReadAllText(Chemins.Journal()));
                 foreach (string nom in new[] { "queue", "reverb", "octobot-modele", "octobot-voix" })
                     pids.Add(Convert.ToInt32(Tache(nom)["pid"]));
-            }
-            finally { superviseur.Arreter(); }
+            });
 
             foreach (int pid in pids)
                 Assert.Throws<ArgumentException>(() => Process.GetProcessById(pid));
@@ -59,17 +56,14 @@ namespace Octopus.Services.Tests
         {
             Site("2026.7.3");
             Reglages("http://127.0.0.1:1");
-            Superviseur superviseur = new Superviseur();
-            try
+            AvecLeService(() =>
             {
-                superviseur.Demarrer();
                 Assert.True(Attendre(() => Tourne("queue"), 20));
                 DateTime mort = DateTime.Now;
                 Process.GetProcessById(Convert.ToInt32(Tache("queue")["pid"])).Kill();
                 Assert.True(Attendre(() => Tourne("queue") && Fenetre.Champ(Tache("queue"), "restarts") == "2", 40));
                 Assert.True((DateTime.Now - mort).TotalSeconds >= 10);
-            }
-            finally { superviseur.Arreter(); }
+            });
         }
 
         [Fact]
@@ -77,13 +71,7 @@ namespace Octopus.Services.Tests
         {
             Site("2026.7.3");
             Reglages(Registre());
-            Superviseur superviseur = new Superviseur();
-            try
-            {
-                superviseur.Demarrer();
-                Assert.True(Attendre(() => Fenetre.Champ(Etat(), "checked_at") != "", 20));
-            }
-            finally { superviseur.Arreter(); }
+            AvecLeService(() => Assert.True(Controle()));
             Dictionary<string, object> etat = Etat();
             Assert.Equal("2026.8.1", Fenetre.Champ(etat, "published_core"));
             Assert.True(Fenetre.Vrai(etat, "core_update"));
@@ -97,30 +85,21 @@ namespace Octopus.Services.Tests
         {
             Site("2026.7.3");
             Reglages(Registre());
-            Superviseur superviseur = new Superviseur();
-            try
+            AvecLeService(() =>
             {
-                superviseur.Demarrer();
-                Assert.True(Attendre(() => Fenetre.Champ(Etat(), "checked_at") != "", 20));
+                Assert.True(Controle());
                 string avant = Fenetre.Champ(Etat(), "checked_at");
                 Superviseur.Demander();
                 Assert.True(Attendre(() => Fenetre.Champ(Etat(), "checked_at") != avant, 20));
                 Assert.False(File.Exists(Chemins.Demande()));
-            }
-            finally { superviseur.Arreter(); }
+            });
         }
 
         [Fact]
         public void Sans_site_le_service_surveille_seulement()
         {
             Reglages(Registre());
-            Superviseur superviseur = new Superviseur();
-            try
-            {
-                superviseur.Demarrer();
-                Assert.True(Attendre(() => Fenetre.Champ(Etat(), "checked_at") != "", 20));
-            }
-            finally { superviseur.Arreter(); }
+            AvecLeService(() => Assert.True(Controle()));
             Assert.False(Fenetre.Vrai(SiteDeLEtat(), "present"));
             Assert.Empty((object[])Etat()["tasks"]);
             Assert.Equal("2026.8.1", Fenetre.Champ(Etat(), "published_core"));
@@ -133,13 +112,7 @@ namespace Octopus.Services.Tests
         {
             Site("2026.7.3");
             Reglages("http://127.0.0.1:1");
-            Superviseur superviseur = new Superviseur();
-            try
-            {
-                superviseur.Demarrer();
-                Assert.True(Attendre(() => Fenetre.Champ(Etat(), "checked_at") != "", 20));
-            }
-            finally { superviseur.Arreter(); }
+            AvecLeService(() => Assert.True(Controle()));
             Assert.NotEqual("", Fenetre.Champ(Etat(), "check_error"));
             Assert.Equal("", Fenetre.Champ(Etat(), "published_core"));
             Assert.False(Fenetre.Vrai(Etat(), "core_update"));
