@@ -40,12 +40,24 @@ namespace Octopus.Services.Tests
             return dossier;
         }
 
-        protected static void Site(string coeur)
+        protected static void Site(string coeur, string chemin = null)
         {
             Fichiers.EcrireJson(Chemins.EtatDuSite(), new Dictionary<string, object>
             {
-                { "path", Path.Combine(Depot(), "stubs", "site") }, { "core", coeur }, { "channel", "stable" }, { "client_id", "test" }
+                { "path", chemin ?? Path.Combine(Depot(), "stubs", "site") }, { "core", coeur }, { "channel", "stable" }, { "client_id", "test" }
             });
+        }
+
+        /// <summary>
+        /// Le site de stubs/, dont chaque commande ecrit d'abord 240 Ko d'avertissements sur sa sortie d'erreur.
+        /// </summary>
+        protected static void SiteBavard(string coeur)
+        {
+            string dossier = Path.Combine(Chemins.Base(), "site");
+            Directory.CreateDirectory(dossier);
+            File.WriteAllText(Path.Combine(dossier, "artisan"), "<?php fwrite(STDERR, str_repeat(\"PHP Deprecated:  Creation of dynamic property is deprecated\\n\", 4000));\n"
+                + "require '" + Path.Combine(Depot(), "stubs", "site", "artisan") + "';\n");
+            Site(coeur, dossier);
         }
 
         protected static void Reglages(string registre)

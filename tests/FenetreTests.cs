@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -92,6 +93,22 @@ namespace Octopus.Services.Tests
                     .Select(l => string.Join(" ", l.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).ToArray();
                 Assert.Equal(new[] { "Agenda 3.2.0 actif", "Facturation 2.8.1 actif", "Messagerie 1.4.0 inactif" }, lignes);
             }
+        }
+
+        private static string Artisan(int secondes, params string[] arguments)
+        {
+            string sortie = null;
+            int code;
+            Assert.True(Task.Run(() => sortie = SiteCommande.Artisan(arguments, out code, secondes)).Wait(30000));
+            return sortie;
+        }
+
+        [Fact]
+        public void Artisan_lit_une_longue_sortie_d_erreur_et_arrete_une_commande_sans_fin()
+        {
+            SiteBavard("2026.7.3");
+            Assert.Equal(3, ((object[])SiteCommande.Json(Artisan(60, "octopus:modules", "--json"))["modules"]).Length);
+            Assert.Equal("La commande n'a pas rendu la main.", Artisan(2, "queue:work"));
         }
 
         [Fact]

@@ -52,6 +52,15 @@ namespace Octopus.Services.Tests
         }
 
         [Fact]
+        public void Un_ordonnanceur_bavard_sur_sa_sortie_d_erreur_n_arrete_pas_la_surveillance()
+        {
+            SiteBavard("2026.7.3");
+            Reglages("http://127.0.0.1:1");
+            AvecLeService(() => Assert.True(Attendre(() => Tourne("queue") && Fenetre.Champ(Tache("scheduler"), "last_result") == "ok", 20)));
+            Assert.Contains("PHP Deprecated", File.ReadAllText(Chemins.JournalDe("scheduler")));
+        }
+
+        [Fact]
         public void Une_tache_permanente_morte_est_relancee_apres_le_delai()
         {
             Site("2026.7.3");

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 namespace Octopus.Services
@@ -46,8 +47,8 @@ namespace Octopus.Services
             {
                 using (Process processus = Process.Start(infos))
                 {
-                    string sortie = processus.StandardOutput.ReadToEnd();
-                    string erreurs = processus.StandardError.ReadToEnd();
+                    Task<string> sortie = processus.StandardOutput.ReadToEndAsync();
+                    Task<string> erreurs = processus.StandardError.ReadToEndAsync();
                     if (!processus.WaitForExit(secondes * 1000))
                     {
                         try { processus.Kill(); } catch (Exception) { }
@@ -55,7 +56,7 @@ namespace Octopus.Services
                         return "La commande n'a pas rendu la main.";
                     }
                     code = processus.ExitCode;
-                    return string.IsNullOrEmpty(erreurs) ? sortie : sortie + Environment.NewLine + erreurs;
+                    return string.IsNullOrEmpty(erreurs.Result) ? sortie.Result : sortie.Result + Environment.NewLine + erreurs.Result;
                 }
             }
             catch (Exception e)

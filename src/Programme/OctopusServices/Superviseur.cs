@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
@@ -198,12 +199,12 @@ namespace Octopus.Services
             try
             {
                 Process p = Process.Start(Preparer(t));
-                string sortie = p.StandardOutput.ReadToEnd();
-                string erreurs = p.StandardError.ReadToEnd();
+                Task<string> sortie = p.StandardOutput.ReadToEndAsync();
+                Task<string> erreurs = p.StandardError.ReadToEndAsync();
                 p.WaitForExit(120000);
                 t.DernierResultat = p.HasExited && p.ExitCode == 0 ? "ok" : "code " + (p.HasExited ? p.ExitCode.ToString(CultureInfo.InvariantCulture) : "expire");
                 if (!p.HasExited) { try { p.Kill(); } catch (Exception) { } }
-                string trace = (sortie + erreurs).Trim();
+                string trace = (sortie.Result + erreurs.Result).Trim();
                 if (trace.Length > 0 || t.DernierResultat != "ok")
                     File.AppendAllText(Chemins.JournalDe(t.Nom), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "  " + t.DernierResultat + Environment.NewLine + (trace.Length > 0 ? trace + Environment.NewLine : ""), new UTF8Encoding(false));
             }
