@@ -49,13 +49,14 @@ namespace Octopus.Services.Tests
         }
 
         /// <summary>
-        /// Le site de stubs/, dont chaque commande ecrit d'abord 240 Ko d'avertissements sur sa sortie d'erreur.
+        /// Le site de stubs/, dont chaque commande qui rend la main ecrit d'abord 240 Ko d'avertissements sur sa sortie
+        /// d'erreur ; les taches permanentes, que le service tue en partant, n'ecrivent plus apres la fin du test.
         /// </summary>
         protected static void SiteBavard(string coeur)
         {
             string dossier = Path.Combine(Chemins.Base(), "site");
             Directory.CreateDirectory(dossier);
-            File.WriteAllText(Path.Combine(dossier, "artisan"), "<?php fwrite(STDERR, str_repeat(\"PHP Deprecated:  Creation of dynamic property is deprecated\\n\", 4000));\n"
+            File.WriteAllText(Path.Combine(dossier, "artisan"), "<?php if (!in_array($argv[1], ['queue:work', 'reverb:start'])) fwrite(STDERR, str_repeat(\"PHP Deprecated:  Creation of dynamic property is deprecated\\n\", 4000));\n"
                 + "require '" + Path.Combine(Depot(), "stubs", "site", "artisan") + "';\n");
             Site(coeur, dossier);
         }
