@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using System.Net;
-using System.Security.Cryptography;
-using System.ServiceProcess;
 using System.Text;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace Octopus.Services
 {

@@ -1,7 +1,4 @@
-using System.Security.Cryptography;
 using System.ServiceProcess;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace Octopus.Services
 {
