@@ -252,7 +252,7 @@ namespace Octopus.Services
 
             ServiceControllerStatus? statut = Programme.EtatDuService();
             if (statut == null) { _service.Text = "non installe"; _service.ForeColor = Alerte; }
-            else if (statut == ServiceControllerStatus.Running && statut != null) { _service.Text = "en service"; _service.ForeColor = Nominal; }
+            else if (statut == ServiceControllerStatus.Running) { _service.Text = "en service"; _service.ForeColor = Nominal; }
             else { _service.Text = statut.ToString().ToLowerInvariant(); _service.ForeColor = Alerte; }
 
             if (_etat == null)
