@@ -9,12 +9,6 @@ using System.Web.Script.Serialization;
 
 namespace Octopus.Services
 {
-    /// <summary>
-    /// Un seul service qui lance un processus par tache quand elle doit tourner.
-    /// L'ordonnanceur devient periodique (toutes les minutes) au lieu d'un
-    /// processus qui boucle a vide en permanence. Tres allege pour la machine.
-    /// </summary>
-
     internal static class Chemins
     {
         public static string Base()

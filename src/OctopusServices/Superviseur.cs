@@ -10,6 +10,11 @@ using System.Threading.Tasks;
 
 namespace Octopus.Services
 {
+    /// <summary>
+    /// Un seul service qui lance un processus par tache quand elle doit tourner.
+    /// L'ordonnanceur devient periodique (toutes les minutes) au lieu d'un
+    /// processus qui boucle a vide en permanence. Tres allege pour la machine.
+    /// </summary>
     internal sealed class Superviseur : IDisposable
     {
         private readonly List<Tache> _taches = new List<Tache>();
